@@ -6,6 +6,7 @@ namespace nfse_sigiss_veldavan_hom
 	using System.Web.Services.Protocols;
 	using System.ComponentModel;
 	using System.Web.Services;
+	using nfse_sigiss_veldavan;
 	
 	
 	[System.CodeDom.Compiler.GeneratedCodeAttribute("SharpDevelop", "4.4.1.9729-7196a277")]

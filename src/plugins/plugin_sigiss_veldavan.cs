@@ -83,10 +83,11 @@ namespace plugins
             nfse_sigiss_veldavan.WebServiceSigISS ws = new nfse_sigiss_veldavan.WebServiceSigISS();
             ws.Url = url;
             // These ServicePointManager settings apply to the whole process, not just this client.
-            // Every later HTTP request made by the host skips the 100-Continue handshake and is
-            // limited to TLS 1.2.
+            // Every later HTTP request made by the host skips the 100-Continue handshake, is
+            // limited to TLS 1.2 and has its server certificate checked by ValidaCertificado.
             ServicePointManager.Expect100Continue = false;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
             nfse_sigiss_veldavan.tcEstruturaDescricaoErros[] erros;
             nfse_sigiss_veldavan.tcRetornoNota respPlugin = ws.GerarNota(descricaoRPSenvio, out erros);
@@ -244,7 +245,7 @@ namespace plugins
             Log.WriteLine("plugin_sigiss_veldavan BeltaroConsultarLoteRps " + VERSAO);
             // The key must equal the lot key written when sending: document, a dot, and the lot
             // number without leading zeros.
-            string chave = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarLoteRpsEnvio.Protocolo;
+            string chave = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + Int64.Parse(envio.ConsultarLoteRpsEnvio.Protocolo).ToString();
             Dados dados = CarregaDados(chave);
             // An invoice number of "0" is treated as "no invoice", and the stored error answer is
             // returned instead.
@@ -354,11 +355,10 @@ namespace plugins
             if (dados.xmlNfse != null)
             {
                 // Rewrites the stored tcInfNfse document into an InfNfse element inside an ABRASF
-                // range answer. The search strings must match the serializer's output exactly,
-                // including the declaration and the attribute order. If any of them stops
-                // matching, the wrapper is left in the result. Removing the inner xmlns lets the
+                // range answer. The opening tag is matched with its declaration, whatever the
+                // order of its namespace declarations. Removing the inner xmlns lets the
                 // children inherit the same namespace from the new root.
-                resposta = "<?xml version=\"1.0\"?><ConsultarNfseFaixaResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse><CompNfse><Nfse>" + dados.xmlNfse.Replace("<?xml version=\"1.0\"?><tcInfNfse xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">", "<InfNfse>").Replace("</tcInfNfse>", "</InfNfse>").Replace(" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"", "") + "</Nfse></CompNfse></ListaNfse></ConsultarNfseFaixaResposta>";
+                resposta = "<?xml version=\"1.0\"?><ConsultarNfseFaixaResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse><CompNfse><Nfse>" + Regex.Replace(dados.xmlNfse, "<\\?xml version=\"1.0\"\\?><tcInfNfse[^>]*>", "<InfNfse>").Replace("</tcInfNfse>", "</InfNfse>").Replace(" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"", "") + "</Nfse></CompNfse></ListaNfse></ConsultarNfseFaixaResposta>";
             }
             else if (!dados.NumeroNota.Equals("0"))
             {
@@ -429,6 +429,7 @@ namespace plugins
             ws.Url = url;
             ServicePointManager.Expect100Continue = false;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
             nfse_sigiss_veldavan.tcEstruturaDescricaoErros[] erros;
             nfse_sigiss_veldavan.tcDadosPrestador dados = new nfse_sigiss_veldavan.tcDadosPrestador();
