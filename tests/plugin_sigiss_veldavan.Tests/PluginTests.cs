@@ -68,38 +68,25 @@ namespace plugin_sigiss_veldavan.Tests
             return no.InnerText;
         }
 
-        private string Envia(BeltaroEnviarLoteRpsEnvio envio)
+        private delegate void Operacao<T>(T envio, string url, X509Certificate2 certificado, ref string resposta);
+
+        // Calls an operation as the gateway does and gives its answer.
+        private string Chama<T>(Operacao<T> operacao, T envio)
         {
             string resposta = "";
-            plugin.BeltaroEnviarLoteRps(envio, url, null, ref resposta);
+            operacao(envio, url, null, ref resposta);
             return resposta;
+        }
+
+        private string Envia(BeltaroEnviarLoteRpsEnvio envio)
+        {
+            return Chama(plugin.BeltaroEnviarLoteRps, envio);
         }
 
         private string Sincrono(BeltaroEnviarLoteRpsEnvio envio)
         {
             string resposta = "";
             plugin.BeltaroEnviarLoteRpsSincrono(envio, url, null, 3, 1000, ref resposta);
-            return resposta;
-        }
-
-        private string ConsultaLote(BeltaroConsultarLoteRpsEnvio consulta)
-        {
-            string resposta = "";
-            plugin.BeltaroConsultarLoteRps(consulta, url, null, ref resposta);
-            return resposta;
-        }
-
-        private string ConsultaNfse(BeltaroConsultarNfseEnvio consulta)
-        {
-            string resposta = "";
-            plugin.BeltaroConsultarNfse(consulta, url, null, ref resposta);
-            return resposta;
-        }
-
-        private string Cancela(BeltaroCancelarNfseEnvio pedido)
-        {
-            string resposta = "";
-            plugin.BeltaroCancelarNfse(pedido, url, null, ref resposta);
             return resposta;
         }
 
@@ -141,7 +128,7 @@ namespace plugin_sigiss_veldavan.Tests
             envio.Credenciais.Senha = "errada";
             Rps(envio).Servico.Discriminacao = "";
             Envia(envio);
-            XmlDocument resposta = Xml(ConsultaLote(Le<BeltaroConsultarLoteRpsEnvio>("ConsultarLoteRps")));
+            XmlDocument resposta = Xml(Chama(plugin.BeltaroConsultarLoteRps, Le<BeltaroConsultarLoteRpsEnvio>("ConsultarLoteRps")));
             Assert.Equal("3", Valor(resposta, "ConsultarLoteRpsResposta/Situacao"));
             XmlNodeList codigos = resposta.GetElementsByTagName("Codigo", "http://www.abrasf.org.br/nfse.xsd");
             Assert.Equal(new[] { "E1", "E4" }, new[] { codigos[0].InnerText, codigos[1].InnerText });
@@ -151,9 +138,7 @@ namespace plugin_sigiss_veldavan.Tests
         public void ConsultarNfseRps_DaANotaDoRps()
         {
             Envia(Le<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps"));
-            string texto = "";
-            plugin.BeltaroConsultarNfseRps(Le<BeltaroConsultarNfseRpsEnvio>("ConsultarNfseRps"), url, null, ref texto);
-            XmlDocument resposta = Xml(texto);
+            XmlDocument resposta = Xml(Chama(plugin.BeltaroConsultarNfseRps, Le<BeltaroConsultarNfseRpsEnvio>("ConsultarNfseRps")));
             Assert.Equal("1", Valor(resposta, "ConsultarNfseRpsResposta/CompNfse/Nfse/InfNfse/Numero"));
             Assert.Equal("A", Valor(resposta, "IdentificacaoRps/Serie"));
         }
@@ -162,7 +147,7 @@ namespace plugin_sigiss_veldavan.Tests
         public void ConsultarNfse_DaANotaComOsValoresCalculados()
         {
             Envia(Le<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps"));
-            XmlDocument resposta = Xml(ConsultaNfse(Le<BeltaroConsultarNfseEnvio>("ConsultarNfse")));
+            XmlDocument resposta = Xml(Chama(plugin.BeltaroConsultarNfse, Le<BeltaroConsultarNfseEnvio>("ConsultarNfse")));
             Assert.Equal("1", Valor(resposta, "ListaNfse/CompNfse/Nfse/InfNfse/Numero"));
             // 1000 less 100 of deductions and 50 of unconditional discount.
             Assert.Equal("850.00", Valor(resposta, "ValoresNfse/BaseCalculo"));
@@ -174,9 +159,9 @@ namespace plugin_sigiss_veldavan.Tests
         public void CancelarNfse_ConfirmaUmaVezEDepoisTrazARecusaDoServico()
         {
             Envia(Le<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps"));
-            XmlDocument resposta = Xml(Cancela(Le<BeltaroCancelarNfseEnvio>("CancelarNfse")));
+            XmlDocument resposta = Xml(Chama(plugin.BeltaroCancelarNfse, Le<BeltaroCancelarNfseEnvio>("CancelarNfse")));
             Assert.Equal("1", Valor(resposta, "RetCancelamento/NfseCancelamento/Confirmacao/Pedido/InfPedidoCancelamento/IdentificacaoNfse/Numero"));
-            resposta = Xml(Cancela(Le<BeltaroCancelarNfseEnvio>("CancelarNfse")));
+            resposta = Xml(Chama(plugin.BeltaroCancelarNfse, Le<BeltaroCancelarNfseEnvio>("CancelarNfse")));
             Assert.Equal("E6", Valor(resposta, "CancelarNfseResposta/ListaMensagemRetorno/MensagemRetorno/Codigo"));
         }
 
@@ -194,7 +179,7 @@ namespace plugin_sigiss_veldavan.Tests
         }
 
         [Fact]
-        public void Conversao_ValorEBaseSemDeducoesNemDescontosComVirgula()
+        public void Conversao_ValorEBaseDescontadosComVirgula()
         {
             BeltaroEnviarLoteRpsEnvio envio = Le<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps");
             Rps(envio).Servico.Valores.DescontoCondicionado = 20.00m;
@@ -235,10 +220,10 @@ namespace plugin_sigiss_veldavan.Tests
             Envia(Le<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps"));
             BeltaroConsultarNfseEnvio consulta = Le<BeltaroConsultarNfseEnvio>("ConsultarNfse");
             consulta.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial = "202600000001";
-            Assert.Equal("1", Valor(Xml(ConsultaNfse(consulta)), "InfNfse/Numero"));
+            Assert.Equal("1", Valor(Xml(Chama(plugin.BeltaroConsultarNfse, consulta)), "InfNfse/Numero"));
             BeltaroCancelarNfseEnvio pedido = Le<BeltaroCancelarNfseEnvio>("CancelarNfse");
             pedido.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = "2026000000001";
-            Assert.Contains("<RetCancelamento>", Cancela(pedido));
+            Assert.Contains("<RetCancelamento>", Chama(plugin.BeltaroCancelarNfse, pedido));
         }
 
         [Fact]
@@ -246,7 +231,7 @@ namespace plugin_sigiss_veldavan.Tests
         {
             BeltaroConsultarLoteRpsEnvio consulta = Le<BeltaroConsultarLoteRpsEnvio>("ConsultarLoteRps");
             consulta.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item = "../11222333000181";
-            Assert.Throws<ArgumentException>(() => ConsultaLote(consulta));
+            Assert.Throws<ArgumentException>(() => Chama(plugin.BeltaroConsultarLoteRps, consulta));
         }
 
         [Fact]
