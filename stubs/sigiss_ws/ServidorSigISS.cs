@@ -44,7 +44,6 @@ namespace sigiss_ws
         private readonly string cnpj;
         private readonly string senha;
         private readonly Dictionary<int, Nota> notas = new Dictionary<int, Nota>();
-        private int ultimaNota = 0;
 
         public ServidorSigISS(int porta, string ccm, string cnpj, string senha)
         {
@@ -212,7 +211,8 @@ namespace sigiss_ws
                 erros.Add(new Erro(4, "Descricao da nota nao informada"));
             if (erros.Count > 0) return 0;
 
-            int numero = ++ultimaNota;
+            // Invoices are numbered from 1 and never removed, so the next number follows the count.
+            int numero = notas.Count + 1;
             nota = new Nota();
             nota.cnpj = Le(rps, "cnpj");
             nota.recebido = rps;
