@@ -192,13 +192,14 @@ namespace plugins
                 ms.Read(bytes, 0, (int)ms.Length);
                 string xmlNFSe = Encoding.UTF8.GetString(bytes);
 
-                // LoadXml drops insignificant whitespace, so OuterXml gives the invoice as a
-                // single line. GravaDados stores it as one line and CarregaDados reads it back
-                // with one ReadLine, so it must not contain a line break.
+                // LoadXml drops insignificant whitespace, and the line breaks left in text such as
+                // Discriminacao become character references, so the invoice is a single line.
+                // GravaDados stores it as one line and CarregaDados reads it back with one
+                // ReadLine, so it must not contain a line break.
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(xmlNFSe);
 
-                GravaDados(chave, envio, respPlugin, doc.OuterXml, null);
+                GravaDados(chave, envio, respPlugin, doc.OuterXml.Replace("\r", "&#xD;").Replace("\n", "&#xA;"), null);
             }
         }
 
@@ -383,7 +384,7 @@ namespace plugins
                 consultarLoteRpsResposta.Item = listaNfse;
 
                 MemoryStream ms = new MemoryStream(512000);
-                XmlSerializer serializer = new XmlSerializer(typeof(ConsultarNfseRpsResposta));
+                XmlSerializer serializer = new XmlSerializer(typeof(ConsultarNfseFaixaResposta));
                 serializer.Serialize(ms, consultarLoteRpsResposta);
                 ms.Seek(0L, SeekOrigin.Begin);
 

@@ -159,6 +159,7 @@ namespace nfsetipos
     {
         [XmlElement("ListaMensagemRetorno", typeof(ListaMensagemRetorno))]
         [XmlElement("ListaNfse", typeof(ConsultarLoteRpsRespostaListaNfse))]
+        [XmlElement("CompNfse", typeof(tcCompNfse))]
         public object Item;
     }
 

@@ -146,9 +146,12 @@ namespace plugin_sigiss_veldavan.Tests
         [Fact]
         public void ConsultarNfse_DaANotaComOsValoresCalculados()
         {
-            Envia(Le<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps"));
+            BeltaroEnviarLoteRpsEnvio envio = Le<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps");
+            Rps(envio).Servico.Discriminacao = "Manutencao\nde equipamentos";
+            Envia(envio);
             XmlDocument resposta = Xml(Chama(plugin.BeltaroConsultarNfse, Le<BeltaroConsultarNfseEnvio>("ConsultarNfse")));
             Assert.Equal("1", Valor(resposta, "ListaNfse/CompNfse/Nfse/InfNfse/Numero"));
+            Assert.Equal("Manutencao\nde equipamentos", Valor(resposta, "Servico/Discriminacao"));
             // 1000 less 100 of deductions and 50 of unconditional discount.
             Assert.Equal("850.00", Valor(resposta, "ValoresNfse/BaseCalculo"));
             // 1000 less 42.50 of withheld ISS, 61.50 of federal withholdings and 50 of discount.
