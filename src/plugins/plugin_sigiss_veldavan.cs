@@ -305,29 +305,29 @@ namespace plugins
             Dados dados = CarregaDados(chave);
             if (!dados.NumeroNota.Equals("0"))
             {
-                ConsultarNfseRpsResposta consultarLoteRpsResposta = new ConsultarNfseRpsResposta();
+                ConsultarNfseRpsResposta consultarNfseRpsResposta = new ConsultarNfseRpsResposta();
 
-                tcCompNfse listaNfse = new tcCompNfse();
-                listaNfse.Nfse                   = new tcNfse();
-                listaNfse.Nfse.InfNfse           = new tcInfNfse();
-                listaNfse.Nfse.InfNfse.Numero    = dados.NumeroNota;
-                listaNfse.Nfse.InfNfse.CodigoVerificacao = dados.autenticacao;
-                listaNfse.Nfse.InfNfse.DataEmissao = dados.EmissaoNota;
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico = new tcDeclaracaoPrestacaoServico();
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico = new tcInfDeclaracaoPrestacaoServico();
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps  = new tcInfRps();
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps = new tcIdentificacaoRps();
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = dados.NumeroRps;
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie = dados.serie;
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo = sbyte.Parse(dados.tipo);
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.DataEmissao = dados.EmissaoRps;
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.OptanteSimplesNacional = sbyte.Parse(dados.OptanteSimplesNacional);
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.IncentivoFiscal = sbyte.Parse(dados.IncentivoFiscal);
-                consultarLoteRpsResposta.Item = listaNfse;
+                tcCompNfse compNfse = new tcCompNfse();
+                compNfse.Nfse                   = new tcNfse();
+                compNfse.Nfse.InfNfse           = new tcInfNfse();
+                compNfse.Nfse.InfNfse.Numero    = dados.NumeroNota;
+                compNfse.Nfse.InfNfse.CodigoVerificacao = dados.autenticacao;
+                compNfse.Nfse.InfNfse.DataEmissao = dados.EmissaoNota;
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico = new tcDeclaracaoPrestacaoServico();
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico = new tcInfDeclaracaoPrestacaoServico();
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps  = new tcInfRps();
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps = new tcIdentificacaoRps();
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = dados.NumeroRps;
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie = dados.serie;
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo = sbyte.Parse(dados.tipo);
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.DataEmissao = dados.EmissaoRps;
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.OptanteSimplesNacional = sbyte.Parse(dados.OptanteSimplesNacional);
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.IncentivoFiscal = sbyte.Parse(dados.IncentivoFiscal);
+                consultarNfseRpsResposta.Item = compNfse;
 
                 MemoryStream ms = new MemoryStream(512000);
                 XmlSerializer serializer = new XmlSerializer(typeof(ConsultarNfseRpsResposta));
-                serializer.Serialize(ms, consultarLoteRpsResposta);
+                serializer.Serialize(ms, consultarNfseRpsResposta);
                 ms.Seek(0L, SeekOrigin.Begin);
 
                 byte[] bytes = new byte[ms.Length];
@@ -363,29 +363,29 @@ namespace plugins
             }
             else if (!dados.NumeroNota.Equals("0"))
             {
-                ConsultarNfseFaixaResposta consultarLoteRpsResposta = new ConsultarNfseFaixaResposta();
+                ConsultarNfseFaixaResposta consultarNfseFaixaResposta = new ConsultarNfseFaixaResposta();
 
-                tcCompNfse listaNfse = new tcCompNfse();
-                listaNfse.Nfse                   = new tcNfse();
-                listaNfse.Nfse.InfNfse           = new tcInfNfse();
-                listaNfse.Nfse.InfNfse.Numero    = dados.NumeroNota;
-                listaNfse.Nfse.InfNfse.CodigoVerificacao = dados.autenticacao;
-                listaNfse.Nfse.InfNfse.DataEmissao = dados.EmissaoNota;
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico = new tcDeclaracaoPrestacaoServico();
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico = new tcInfDeclaracaoPrestacaoServico();
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps  = new tcInfRps();
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps = new tcIdentificacaoRps();
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = dados.NumeroRps;
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie = dados.serie;
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo = sbyte.Parse(dados.tipo);
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.DataEmissao = dados.EmissaoRps;
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.OptanteSimplesNacional = sbyte.Parse(dados.OptanteSimplesNacional);
-                listaNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.IncentivoFiscal = sbyte.Parse(dados.IncentivoFiscal);
-                consultarLoteRpsResposta.Item = listaNfse;
+                tcCompNfse compNfse = new tcCompNfse();
+                compNfse.Nfse                   = new tcNfse();
+                compNfse.Nfse.InfNfse           = new tcInfNfse();
+                compNfse.Nfse.InfNfse.Numero    = dados.NumeroNota;
+                compNfse.Nfse.InfNfse.CodigoVerificacao = dados.autenticacao;
+                compNfse.Nfse.InfNfse.DataEmissao = dados.EmissaoNota;
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico = new tcDeclaracaoPrestacaoServico();
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico = new tcInfDeclaracaoPrestacaoServico();
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps  = new tcInfRps();
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps = new tcIdentificacaoRps();
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = dados.NumeroRps;
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie = dados.serie;
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo = sbyte.Parse(dados.tipo);
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.DataEmissao = dados.EmissaoRps;
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.OptanteSimplesNacional = sbyte.Parse(dados.OptanteSimplesNacional);
+                compNfse.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.IncentivoFiscal = sbyte.Parse(dados.IncentivoFiscal);
+                consultarNfseFaixaResposta.Item = compNfse;
 
                 MemoryStream ms = new MemoryStream(512000);
                 XmlSerializer serializer = new XmlSerializer(typeof(ConsultarNfseFaixaResposta));
-                serializer.Serialize(ms, consultarLoteRpsResposta);
+                serializer.Serialize(ms, consultarNfseFaixaResposta);
                 ms.Seek(0L, SeekOrigin.Begin);
 
                 byte[] bytes = new byte[ms.Length];
@@ -414,12 +414,12 @@ namespace plugins
 
             byte[] bytes = new byte[ms.Length];
             ms.Read(bytes, 0, (int)ms.Length);
-            string enviarLoteRpsEnvio = Encoding.UTF8.GetString(bytes);
+            string xmlCancelarNfseEnvio = Encoding.UTF8.GetString(bytes);
 
-            Log.WriteLine("ENVIO convertido\r\n" + enviarLoteRpsEnvio);
+            Log.WriteLine("ENVIO convertido\r\n" + xmlCancelarNfseEnvio);
 
             ms = new MemoryStream(512000);
-            bytes = Encoding.UTF8.GetBytes(enviarLoteRpsEnvio);
+            bytes = Encoding.UTF8.GetBytes(xmlCancelarNfseEnvio);
             ms.Write(bytes, 0, bytes.Length);
             ms.Seek(0L, SeekOrigin.Begin);
 
@@ -433,15 +433,15 @@ namespace plugins
             ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
             nfse_sigiss_veldavan.tcEstruturaDescricaoErros[] erros;
-            nfse_sigiss_veldavan.tcDadosPrestador dados = new nfse_sigiss_veldavan.tcDadosPrestador();
+            nfse_sigiss_veldavan.tcDadosPrestador dadosPrestador = new nfse_sigiss_veldavan.tcDadosPrestador();
             // Int32.Parse throws if the municipal registration is not numeric.
-            dados.ccm = Int32.Parse(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal);
-            dados.cnpj = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
-            dados.crcSpecified = false;
+            dadosPrestador.ccm = Int32.Parse(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal);
+            dadosPrestador.cnpj = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
+            dadosPrestador.crcSpecified = false;
             // Without credentials, no password is set on the request.
-            if (envio.Credenciais != null) dados.senha = envio.Credenciais.Senha;
+            if (envio.Credenciais != null) dadosPrestador.senha = envio.Credenciais.Senha;
 
-            nfse_sigiss_veldavan.tcRetornoNota respPlugin = ws.CancelarNota(dados, cancelarNfseEnvio, out erros);
+            nfse_sigiss_veldavan.tcRetornoNota respPlugin = ws.CancelarNota(dadosPrestador, cancelarNfseEnvio, out erros);
 
             ms = new MemoryStream(512000);
             serializer = new XmlSerializer(typeof(nfse_sigiss_veldavan.tcRetornoNota));
@@ -480,17 +480,17 @@ namespace plugins
         {
             nfse_sigiss_veldavan.tcDescricaoRps dest = new nfse_sigiss_veldavan.tcDescricaoRps();
 
-            tcInfDeclaracaoPrestacaoServico infPedidoPrestador = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
-            tcInfRps rps = infPedidoPrestador.Rps;
-            tcDadosServico servico = infPedidoPrestador.Servico;
+            tcInfDeclaracaoPrestacaoServico infDeclaracaoPrestacaoServico = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
+            tcInfRps rps = infDeclaracaoPrestacaoServico.Rps;
+            tcDadosServico servico = infDeclaracaoPrestacaoServico.Servico;
 
             // Convert.ToInt32 throws on a non-numeric or oversized municipal registration.
-            dest.ccm = Convert.ToInt32(infPedidoPrestador.Prestador.InscricaoMunicipal.Trim());
-            dest.cnpj = infPedidoPrestador.Prestador.CpfCnpj.Item;
+            dest.ccm = Convert.ToInt32(infDeclaracaoPrestacaoServico.Prestador.InscricaoMunicipal.Trim());
+            dest.cnpj = infDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item;
             if (orig.Credenciais != null) dest.senha = orig.Credenciais.Senha;
             // The Simples rate is sent only for providers with OptanteSimplesNacional == 1. It is
             // formatted with the current culture.
-            if (infPedidoPrestador.OptanteSimplesNacional == 1)
+            if (infDeclaracaoPrestacaoServico.OptanteSimplesNacional == 1)
                 dest.aliquota_simples = servico.Valores.Aliquota.ToString();
             // The lot number is sent as the service's own reference for this RPS.
             dest.id_sis_legado = orig.EnviarLoteRpsEnvio.LoteRps.NumeroLote;
@@ -511,19 +511,19 @@ namespace plugins
                 dest.@base = valor.ToString().Replace(".", ",");
             }
             dest.descricaoNF = servico.Discriminacao;
-            if (infPedidoPrestador.Tomador != null && infPedidoPrestador.Tomador.IdentificacaoTomador != null)
-                dest.tomador_im = infPedidoPrestador.Tomador.IdentificacaoTomador.InscricaoMunicipal;
-            if (infPedidoPrestador.Tomador != null)
+            if (infDeclaracaoPrestacaoServico.Tomador != null && infDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador != null)
+                dest.tomador_im = infDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+            if (infDeclaracaoPrestacaoServico.Tomador != null)
             {
-                if (infPedidoPrestador.Tomador.IdentificacaoTomador != null)
+                if (infDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador != null)
                 {
                     // The taker type is 4 for a CNPJ in a municipality other than the provider's,
                     // 3 for a CNPJ in the same municipality or with no address, and 2 otherwise.
-                    if (infPedidoPrestador.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == ItemChoiceType.Cnpj)
+                    if (infDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == ItemChoiceType.Cnpj)
                     {
                         // This comparison reads ComplementoLote.DadosPrestador, so that must be
                         // present when the taker has a CNPJ and an address.
-                        if (infPedidoPrestador.Tomador.Endereco != null && infPedidoPrestador.Tomador.Endereco.CodigoMunicipio != orig.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)
+                        if (infDeclaracaoPrestacaoServico.Tomador.Endereco != null && infDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio != orig.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)
                             dest.tomador_tipo = 4;
                         else
                             dest.tomador_tipo = 3;
@@ -533,27 +533,27 @@ namespace plugins
                     }
                     else
                         dest.tomador_tipo = 2;
-                    dest.tomador_cnpj = infPedidoPrestador.Tomador.IdentificacaoTomador.CpfCnpj.Item;
+                    dest.tomador_cnpj = infDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item;
                     // The state registration comes from the first RPS complement only.
                     if (orig.ComplementoRps != null && orig.ComplementoRps.Length > 0)
                         dest.tomador_ie = orig.ComplementoRps[0].InscricaoEstadualTomador;
                 }
-                dest.tomador_razao = infPedidoPrestador.Tomador.RazaoSocial;
+                dest.tomador_razao = infDeclaracaoPrestacaoServico.Tomador.RazaoSocial;
                 // The trade name is filled with the legal name.
                 dest.tomador_fantasia = dest.tomador_razao;
-                if (infPedidoPrestador.Tomador.Endereco != null)
+                if (infDeclaracaoPrestacaoServico.Tomador.Endereco != null)
                 {
-                    dest.tomador_endereco = infPedidoPrestador.Tomador.Endereco.Endereco;
-                    dest.tomador_numero = infPedidoPrestador.Tomador.Endereco.Numero;
-                    dest.tomador_complemento = infPedidoPrestador.Tomador.Endereco.Complemento;
-                    dest.tomador_bairro = infPedidoPrestador.Tomador.Endereco.Bairro;
-                    dest.tomador_CEP = infPedidoPrestador.Tomador.Endereco.Cep;
-                    dest.tomador_cod_cidade = infPedidoPrestador.Tomador.Endereco.CodigoMunicipio.ToString();
+                    dest.tomador_endereco = infDeclaracaoPrestacaoServico.Tomador.Endereco.Endereco;
+                    dest.tomador_numero = infDeclaracaoPrestacaoServico.Tomador.Endereco.Numero;
+                    dest.tomador_complemento = infDeclaracaoPrestacaoServico.Tomador.Endereco.Complemento;
+                    dest.tomador_bairro = infDeclaracaoPrestacaoServico.Tomador.Endereco.Bairro;
+                    dest.tomador_CEP = infDeclaracaoPrestacaoServico.Tomador.Endereco.Cep;
+                    dest.tomador_cod_cidade = infDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio.ToString();
                 }
-                if (infPedidoPrestador.Tomador.Contato != null)
+                if (infDeclaracaoPrestacaoServico.Tomador.Contato != null)
                 {
-                    dest.tomador_email = infPedidoPrestador.Tomador.Contato.Email;
-                    dest.tomador_fone = infPedidoPrestador.Tomador.Contato.Telefone;
+                    dest.tomador_email = infDeclaracaoPrestacaoServico.Tomador.Contato.Email;
+                    dest.tomador_fone = infDeclaracaoPrestacaoServico.Tomador.Contato.Telefone;
                 }
             }
             // The Specified flag must be true, or the serializer omits natureza_operacao.
@@ -614,10 +614,10 @@ namespace plugins
             // On success, the confirmation echoes the request fields, stamped with the local time.
             if (orig.Resultado == 1)
             {
-                RetCancelamento ninfNfse = new RetCancelamento();
-                ninfNfse.NfseCancelamento = new tcCancelamentoNfse[1];
-                ninfNfse.NfseCancelamento[0] = new tcCancelamentoNfse();
-                ninfNfse.NfseCancelamento[0].versao = "2.00";
+                RetCancelamento retCancelamento = new RetCancelamento();
+                retCancelamento.NfseCancelamento = new tcCancelamentoNfse[1];
+                retCancelamento.NfseCancelamento[0] = new tcCancelamentoNfse();
+                retCancelamento.NfseCancelamento[0].versao = "2.00";
                 tcConfirmacaoCancelamento confirmacao = new tcConfirmacaoCancelamento();
                 confirmacao.Pedido = new tcPedidoCancelamento();
                 confirmacao.Pedido.InfPedidoCancelamento = new tcInfPedidoCancelamento();
@@ -637,9 +637,9 @@ namespace plugins
                 pedido.IdentificacaoNfse.Numero = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
 
                 confirmacao.DataHora = DateTime.Now;
-                ninfNfse.NfseCancelamento[0].Confirmacao = confirmacao;
+                retCancelamento.NfseCancelamento[0].Confirmacao = confirmacao;
 
-                dest.Item = ninfNfse;
+                dest.Item = retCancelamento;
             }
             else
             {
