@@ -599,8 +599,7 @@ namespace plugins
             // A number longer than 9 characters loses its first 4, so "123400000567" becomes 567.
             // Int32.Parse throws if the text is not numeric or is above 2147483647.
             if (num.Length > 9) num = num.Substring(4);
-            int num2 = Int32.Parse(num);
-            dest.nota = num2;
+            dest.nota = Int32.Parse(num);
             // The reason sent is the cancellation code as text.
             dest.motivo = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.CodigoCancelamento.ToString();
             dest.email = "";
@@ -692,8 +691,8 @@ namespace plugins
             // The issue date kept for the invoice is the local time of writing, not a value
             // returned by the service.
             writer.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture));
-            writer.WriteLine((int)envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.OptanteSimplesNacional);
-            writer.WriteLine((int)envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.IncentivoFiscal);
+            writer.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.OptanteSimplesNacional);
+            writer.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.IncentivoFiscal);
             if (xmlNfse != null) writer.WriteLine(xmlNfse); else writer.WriteLine("");
             // Both XML values must be single lines, because CarregaDados reads each value with one
             // ReadLine.
@@ -713,13 +712,12 @@ namespace plugins
             dados.NumeroRps = reader.ReadLine();
             dados.serie = reader.ReadLine();
             dados.tipo = reader.ReadLine();
-            CultureInfo provider = CultureInfo.InvariantCulture;
-            dados.EmissaoRps = DateTime.ParseExact(reader.ReadLine(), "dd/MM/yyyy HH:mm:ss", provider);
+            dados.EmissaoRps = DateTime.ParseExact(reader.ReadLine(), "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
 
             dados.NumeroNota = reader.ReadLine();
             dados.valorNota = reader.ReadLine();
             dados.autenticacao = reader.ReadLine();
-            dados.EmissaoNota = DateTime.ParseExact(reader.ReadLine(), "dd/MM/yyyy HH:mm:ss", provider);
+            dados.EmissaoNota = DateTime.ParseExact(reader.ReadLine(), "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
             dados.OptanteSimplesNacional = reader.ReadLine();
             dados.IncentivoFiscal = reader.ReadLine();
             // Files with fewer than 11 lines leave the XML fields null.
